@@ -1,0 +1,88 @@
+using System;
+using System.Net;
+using System.IO;
+using System.Windows;
+using System.Security.Cryptography;
+
+namespace Baidu.API
+{
+  /// <summary>
+  /// Wraps HttpWebRequest and raises results and failures as events on the UI dispatcher, so
+  /// handlers may touch UI elements directly.
+  /// </summary>
+  public class HttpHelper
+  {
+    public event ReceivedEventHandler ReceivedEvent;
+    public event ErrorEventHandler ErrorEvent;
+
+    public delegate void ReceivedEventHandler(object sender, ReceivedEventArgs e);
+    public delegate void ErrorEventHandler(object sender, ErrorEventArgs e);
+
+    public void Get(string url)
+    {
+      var request = (HttpWebRequest)WebRequest.Create(url);
+      request.Method = "GET";
+      request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+      request.Headers["Referer"] = "http://www.baidu.com";
+      // Returns at once; the response is read on a background thread in AsynGetResponse.
+      request.BeginGetResponse(AsynGetResponse, request);
+    }
+
+    public void Post(string url)
+    {
+      var request = (HttpWebRequest)WebRequest.Create(url);
+      request.Method = "POST";
+      request.ContentType = "application/x-www-form-urlencoded";
+      request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
+      request.Headers["Referer"] = "http://www.baidu.com";
+      request.BeginGetResponse(AsynGetResponse, request);
+    }
+
+
+    #region private members
+    private void AsynGetResponse(IAsyncResult aResult)
+    {
+      try
+      {
+        HttpWebRequest request = (HttpWebRequest)aResult.AsyncState;
+        using (WebResponse response = request.EndGetResponse(aResult))
+        {
+          using (Stream stream = response.GetResponseStream())
+          {
+            using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
+            {
+              byte[] responseData = System.Text.Encoding.UTF8.GetBytes(sr.ReadToEnd());
+              string responseString = System.Text.Encoding.UTF8.GetString(responseData, 0, responseData.Length);
+              Deployment.Current.Dispatcher.BeginInvoke(() => { OnReceived(new ReceivedEventArgs(responseString, response.ResponseUri)); });
+            }
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        // Any failure, including an error status thrown by EndGetResponse, reaches ErrorEvent
+        // instead of escaping the callback thread.
+        Deployment.Current.Dispatcher.BeginInvoke(() => { OnError(new ErrorEventArgs(ex.Message, ex)); });
+      }
+    }
+
+    private void OnReceived(ReceivedEventArgs e)
+    {
+      // With no subscriber, the result is dropped without notice.
+      if (ReceivedEvent != null)
+        ReceivedEvent(this, e);
+    }
+
+    private void OnError(ErrorEventArgs e)
+    {
+      if (ErrorEvent != null)
+        ErrorEvent(this, e);
+    }
+
+    private string GetUri(string url, ParameterContainer param)
+    {
+      return url + "?" + param.ToString();
+    }
+    #endregion
+  }
+}
