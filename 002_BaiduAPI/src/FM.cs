@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
-using System.ServiceModel.Web;
 using System.Xml.Serialization;
 
 namespace Baidu.API
@@ -607,6 +606,10 @@ namespace Baidu.API
 
     private void ConstructDefaultChannelList()
     {
+      if (PublicChannelList == null || PublicChannelList.Count == 0)
+      {
+        PublicChannelList = new List<Channel>() { OfflineChannel };
+      }
     }
 
     public event OnGetLyricsCompletedEventHandler OnGetLyricsCompleted;
