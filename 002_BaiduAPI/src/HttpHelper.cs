@@ -53,7 +53,9 @@ namespace Baidu.API
             {
               byte[] responseData = System.Text.Encoding.UTF8.GetBytes(sr.ReadToEnd());
               string responseString = System.Text.Encoding.UTF8.GetString(responseData, 0, responseData.Length);
-              Deployment.Current.Dispatcher.BeginInvoke(() => { OnReceived(new ReceivedEventArgs(responseString, response.ResponseUri)); });
+              // Read before the lambda: the response is disposed by the time the dispatcher runs it.
+              Uri responseUri = response.ResponseUri;
+              Deployment.Current.Dispatcher.BeginInvoke(() => { OnReceived(new ReceivedEventArgs(responseString, responseUri)); });
             }
           }
         }

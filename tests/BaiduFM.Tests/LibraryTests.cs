@@ -100,6 +100,7 @@ namespace BaiduFM.Tests
     [Fact]
     public void DefaultChannelListIsTheOfflineChannelUntilAnAnswer()
     {
+      IWebProxy saved = WebRequest.DefaultWebProxy;
       WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9"); // nothing listens: the request fails here
       try
       {
@@ -126,7 +127,7 @@ namespace BaiduFM.Tests
       }
       finally
       {
-        WebRequest.DefaultWebProxy = null;
+        WebRequest.DefaultWebProxy = saved;
       }
     }
   }
