@@ -6,10 +6,10 @@ using System.Diagnostics;
 using System.Windows;
 using System.Net;
 using System.Threading;
-using System.Windows.Controls.Primitives;
 using Microsoft.Phone.Shell;
 using Microsoft.Phone.BackgroundAudio;
 using Baidu.API;
+using ErrorEventArgs = Baidu.API.ErrorEventArgs;
 using Microsoft.Devices;
 
 namespace AudioPlaybackAgent
@@ -445,8 +445,10 @@ namespace AudioPlaybackAgent
                     {
                         try
                         {
-                            using (Stream stream = response.GetResponseStream())
+                            // Buffered first: the response stream cannot seek, and UpdateMediaHistoryItem rewinds it.
+                            using (Stream stream = new MemoryStream())
                             {
+                                response.GetResponseStream().CopyTo(stream);
                                 UpdateMediaHistoryItem(stream);
                             }
                         }

@@ -58,7 +58,14 @@ namespace System.Windows.Threading
         }
         catch (Exception ex)
         {
-          Console.Error.WriteLine("[ui] unhandled: " + ex);
+          try
+          {
+            Application.RaiseUnhandled(ex);
+          }
+          catch (Exception handlerException)
+          {
+            Console.WriteLine("[app] unhandled exception handler failed: " + handlerException.Message);
+          }
         }
       }
     }

@@ -1,0 +1,98 @@
+// Stand-in for the Windows Phone platform: the app's Start tile and the music hub's history.
+using System;
+using System.Collections.Generic;
+using System.IO;
+
+namespace Microsoft.Phone.Shell
+{
+  public abstract class ShellTileData
+  {
+    public string Title { get; set; }
+    public Uri BackgroundImage { get; set; }
+    public string BackTitle { get; set; }
+    public Uri BackBackgroundImage { get; set; }
+    public string BackContent { get; set; }
+  }
+
+  public class StandardTileData : ShellTileData
+  {
+    public int? Count { get; set; }
+  }
+
+  /// <summary>The app's one tile; it holds and prints what it shows.</summary>
+  public class ShellTile
+  {
+    private static readonly List<ShellTile> _activeTiles = new List<ShellTile> { new ShellTile() };
+    public static IEnumerable<ShellTile> ActiveTiles { get { return _activeTiles; } }
+
+    /// <summary>What the tile shows now.</summary>
+    public StandardTileData Shown { get; private set; }
+
+    public void Update(ShellTileData data)
+    {
+      Shown = (StandardTileData)data;
+      Console.WriteLine("[tile] image {0}, back: \"{1}\" \"{2}\"", data.BackgroundImage, data.BackTitle, data.BackContent);
+    }
+  }
+}
+
+namespace Microsoft.Devices
+{
+  public class MediaHistoryItem
+  {
+    public Stream ImageStream { get; set; }
+    public string Source { get; set; }
+    public string Title { get; set; }
+    public IDictionary<string, string> PlayerContext { get; private set; }
+
+    public MediaHistoryItem()
+    {
+      PlayerContext = new Dictionary<string, string>();
+    }
+
+    /// <summary>The hub keeps the title and a copy of the picture, read from the stream's position.</summary>
+    internal MediaHistoryItem Copy()
+    {
+      var image = new MemoryStream();
+      ImageStream.CopyTo(image);
+      image.Position = 0;
+      var copy = new MediaHistoryItem { ImageStream = image, Source = Source, Title = Title };
+      foreach (var pair in PlayerContext)
+        copy.PlayerContext[pair.Key] = pair.Value;
+      return copy;
+    }
+  }
+
+  /// <summary>The music hub: now playing, recent plays and acquired items; it prints each change.</summary>
+  public class MediaHistory
+  {
+    private static readonly MediaHistory _instance = new MediaHistory();
+    public static MediaHistory Instance { get { return _instance; } }
+
+    private MediaHistoryItem _nowPlaying;
+    public readonly List<MediaHistoryItem> RecentPlays = new List<MediaHistoryItem>();
+    public readonly List<MediaHistoryItem> AcquiredItems = new List<MediaHistoryItem>();
+
+    public MediaHistoryItem NowPlaying
+    {
+      get { return _nowPlaying; }
+      set
+      {
+        _nowPlaying = value.Copy();
+        Console.WriteLine("[hub] now playing: " + value.Title);
+      }
+    }
+
+    public void WriteRecentPlay(MediaHistoryItem item)
+    {
+      RecentPlays.Add(item.Copy());
+      Console.WriteLine("[hub] recent play: " + item.Title);
+    }
+
+    public void WriteAcquiredItem(MediaHistoryItem item)
+    {
+      AcquiredItems.Add(item.Copy());
+      Console.WriteLine("[hub] acquired: " + item.Title);
+    }
+  }
+}
