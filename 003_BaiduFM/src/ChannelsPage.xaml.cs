@@ -11,7 +11,6 @@ using Microsoft.Phone.Tasks;
 using Microsoft.Phone.Info;
 using System.Windows.Media.Animation;
 using System.Windows.Media;
-using Microsoft.Xna.Framework;
 using Microsoft.Phone.BackgroundAudio;
 using Baidu.API;
 

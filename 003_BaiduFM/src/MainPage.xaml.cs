@@ -656,8 +656,10 @@ namespace BaiduFM
                 {
                     try
                     {
-                        using (Stream stream = httpWebResponse.GetResponseStream())
+                        // Buffered first: the response stream cannot seek, and UpdateMediaHistoryItem rewinds it.
+                        using (Stream stream = new MemoryStream())
                         {
+                            httpWebResponse.GetResponseStream().CopyTo(stream);
                             UpdateMediaHistoryItem(stream);
                         }
                     }

@@ -1,10 +1,89 @@
 // Stand-in for the Windows Phone platform: the app's Start tile and the music hub's history.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
+using System.Windows;
+using System.Windows.Markup;
+using Microsoft.Phone.Controls;
 
 namespace Microsoft.Phone.Shell
 {
+  public enum IdleDetectionMode { Enabled, Disabled }
+
+  public class LaunchingEventArgs : EventArgs { }
+  public class ClosingEventArgs : EventArgs { }
+  public class ActivatedEventArgs : EventArgs { }
+  public class DeactivatedEventArgs : EventArgs { }
+
+  /// <summary>The app's lifetime: App.xaml creates it; the phone raises Launching and Closing.</summary>
+  public class PhoneApplicationService
+  {
+    public static PhoneApplicationService Current { get; private set; }
+    public PhoneApplicationService() { Current = this; }
+    public IdleDetectionMode UserIdleDetectionMode { get; set; }
+    public event EventHandler<LaunchingEventArgs> Launching;
+    public event EventHandler<ClosingEventArgs> Closing;
+    public event EventHandler<ActivatedEventArgs> Activated;
+    public event EventHandler<DeactivatedEventArgs> Deactivated;
+    /// <summary>Set when the app has closed.</summary>
+    public bool IsClosed { get; private set; }
+
+    internal void Launch() { if (Launching != null) Launching(this, new LaunchingEventArgs()); }
+    internal void Close()
+    {
+      if (Closing != null) Closing(this, new ClosingEventArgs());
+      IsClosed = true;
+      Console.WriteLine("[phone] app closed");
+    }
+    internal void Activate() { if (Activated != null) Activated(this, new ActivatedEventArgs()); }
+    internal void Deactivate() { if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs()); }
+  }
+
+  [ContentProperty("Buttons")]
+  public class ApplicationBar
+  {
+    public IList Buttons { get; } = new List<object>();
+    public IList MenuItems { get; } = new List<object>();
+    public bool IsVisible { get; set; } = true;
+    public bool IsMenuEnabled { get; set; } = true;
+    public double Opacity { get; set; } = 1;
+  }
+
+  public class ApplicationBarMenuItem
+  {
+    public ApplicationBarMenuItem() { }
+    public string Text { get; set; }
+    public bool IsEnabled { get; set; } = true;
+    public event EventHandler Click;
+    internal void RaiseClick() { if (Click != null) Click(this, EventArgs.Empty); }
+  }
+
+  public class ApplicationBarIconButton : ApplicationBarMenuItem
+  {
+    public ApplicationBarIconButton() { }
+    public ApplicationBarIconButton(Uri iconUri) { IconUri = iconUri; }
+    public Uri IconUri { get; set; }
+  }
+
+  public class ProgressIndicator : DependencyObject
+  {
+    public bool IsVisible { get; set; }
+    public bool IsIndeterminate { get; set; }
+    public string Text { get; set; }
+  }
+
+  /// <summary>The status bar: the current page's progress indicator.</summary>
+  public static class SystemTray
+  {
+    public static void SetIsVisible(DependencyObject element, bool isVisible) { }
+    public static void SetProgressIndicator(DependencyObject element, ProgressIndicator indicator) { ((PhoneApplicationPage)element).ProgressIndicator = indicator; }
+    public static ProgressIndicator ProgressIndicator
+    {
+      get { return PhoneHost.Frame.Page.ProgressIndicator; }
+      set { PhoneHost.Frame.Page.ProgressIndicator = value; }
+    }
+  }
   public abstract class ShellTileData
   {
     public string Title { get; set; }

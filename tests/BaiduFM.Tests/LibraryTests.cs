@@ -7,6 +7,7 @@ using Baidu.API;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
+[assembly: TestCollectionOrderer("BaiduFM.Tests.ByName", "BaiduFM.Tests")]
 
 namespace BaiduFM.Tests
 {
