@@ -71,7 +71,7 @@ namespace BaiduFM
 
             // Shows the name and version in the page title.
             Title = App.Name + " " + App.Version;
-            aboutTextBlock.Text = BaiduFM.Resources.AppResources.AboutString;
+            aboutTextBlock.Text = string.Format(BaiduFM.Resources.AppResources.AboutString, App.Version);
 
         }
 

@@ -24,15 +24,15 @@ namespace BaiduFM
         }
 
         /// <summary>
-        /// A song counts as playing when its songLink equals the background player's track source
-        /// string; with no song or no track this is false.
+        /// A song counts as playing when its showLink, which every track is built from, equals the
+        /// background player's track source string; with no song or no track this is false.
         /// </summary>
         public static bool IsPlayingSong(Song song)
         {
             if (song == null || BackgroundAudioPlayer.Instance.Track == null)
                 return false;
             else
-                return song.songLink == BackgroundAudioPlayer.Instance.Track.Source.OriginalString;
+                return song.showLink == BackgroundAudioPlayer.Instance.Track.Source.OriginalString;
         }
 
         public static void DeleteCachedSong(Song song)
@@ -53,8 +53,8 @@ namespace BaiduFM
                 // error is swallowed and the song is still removed from the list below.
                 try
                 {
-                    if (storage.FileExists(song.songLink))
-                        storage.DeleteFile(song.songLink);
+                    if (storage.FileExists(song.showLink))
+                        storage.DeleteFile(song.showLink);
 
                     if (storage.FileExists(song.songPicRadio))
                         storage.DeleteFile(song.songPicRadio);
@@ -64,9 +64,9 @@ namespace BaiduFM
                     if (storage.FileExists(song.songPicRadio.Replace("Media", "ShellContent")))
                         storage.DeleteFile(song.songPicRadio.Replace("Media", "ShellContent"));
 
-                    // The lyrics file name is built from song name and artist name, e.g.
-                    // "Cached/Lyrics/Song - Artist.lrc".
-                    var filename = "Cached/Lyrics/" + song.songName + " - " + song.artistName + ".lrc";
+                    // The lyrics file is where CacheHelper stored it, lrcLink, e.g.
+                    // "Cached/Lyrics/{songId}.lrc".
+                    var filename = song.lrcLink;
                     if (storage.FileExists(filename))
                         storage.DeleteFile(filename);
                 }

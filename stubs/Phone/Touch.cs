@@ -94,9 +94,11 @@ namespace Phone
 
     private IEnumerable<KeyValuePair<string, object>> Names { get { return Page.Names; } }
 
+    /// <summary>An element by its x:Name, or else the text or button that shows these words.</summary>
     private FrameworkElement Find(string name)
     {
-      object found = Page.FindName(name);
+      object found = Page.FindName(name) ?? Descendants(Page).FirstOrDefault(e =>
+        (e is TextBlock && ((TextBlock)e).Text == name) || (e is ContentControl && !(e is PhoneApplicationPage) && Convert.ToString(((ContentControl)e).Content) == name));
       if (found == null)
         throw new ArgumentException("no element " + name + " on this page");
       return (FrameworkElement)found;
@@ -234,7 +236,8 @@ namespace Phone
 
     private static string Texts(FrameworkElement element)
     {
-      return string.Join(" | ", Descendants(element).OfType<TextBlock>().Select(t => t.Text).Where(t => !string.IsNullOrEmpty(t)));
+      return string.Join(" | ", Descendants(element).Select(e => e is TextBlock ? ((TextBlock)e).Text : e is ProgressBar ? ((ProgressBar)e).Value + "%" : null)
+        .Where(t => !string.IsNullOrEmpty(t)));
     }
 
     private static string Describe(object element)

@@ -210,10 +210,13 @@ namespace System.Windows
     /// <summary>The value a {Binding Path} reads from a DataContext.</summary>
     internal static object Evaluate(object dataContext, string path)
     {
-      if (dataContext == null || path == "" || path == ".")
-        return dataContext;
-      PropertyInfo property = dataContext.GetType().GetProperty(path);
-      return property == null ? null : property.GetValue(dataContext);
+      object value = dataContext;
+      foreach (string step in path.Split(new[] { '.' }, StringSplitOptions.RemoveEmptyEntries))
+      {
+        PropertyInfo property = value == null ? null : value.GetType().GetProperty(step);
+        value = property == null ? null : property.GetValue(value);
+      }
+      return value;
     }
 
     private static object Value(string text, Type type, Context context)

@@ -32,9 +32,48 @@ namespace BaiduFM.Tests
       Service.Until(() => player.PlayerState == Microsoft.Phone.BackgroundAudio.PlayState.Shutdown);
       IsoStorageHelper.Clear();
       System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication().Remove();
+      SeedCachedSong(101);
       Console.SetOut(new Tee(Console.Out));
-      return Phone.Touch.Start();
+      // P9: the phone starts with no Wi-Fi and a cached song, so the app offers the offline channel.
+      Environment.SetEnvironmentVariable("PHONE_NETWORK", "None");
+      Phone.Touch touch = Phone.Touch.Start();
+      Started = Printed;
+      touch.Do("ok");
+      Environment.SetEnvironmentVariable("PHONE_NETWORK", null);
+      return touch;
     });
+
+    /// <summary>What the phone printed up to the offline prompt at its start.</summary>
+    public static string Started { get; private set; }
+
+    /// <summary>A song cached as CacheHelper leaves it (audio, pictures, lyric), on the saved list of channel 1.</summary>
+    private static void SeedCachedSong(int songId)
+    {
+      var fm = new FM();
+      bool completed = false;
+      fm.OnNewListCompleted += (s, e) => completed = true;
+      fm.SwitchChannel(1);
+      Service.Until(() => completed);
+      Song song = fm.SongList.First(x => x.songId == songId);
+      var client = new System.Net.WebClient();
+      var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
+      foreach (string folder in new[] { "Cached/Audio", "Cached/Lyrics", "Shared/Media", "Shared/ShellContent" })
+        store.CreateDirectory(folder);
+      var files = new Dictionary<string, string>
+      {
+        { song.showLink, "Cached/Audio/" + songId + ".mp3" }, { song.songPicRadio, "Shared/Media/" + songId + ".jpg" },
+        { FM.BaseUrl + song.lrcLink, "Cached/Lyrics/" + songId + ".lrc" }
+      };
+      foreach (var file in files)
+        using (Stream target = store.CreateFile(file.Value))
+          target.Write(client.DownloadData(file.Key));
+      store.CopyFile("Shared/Media/" + songId + ".jpg", "Shared/ShellContent/" + songId + ".jpg");
+      song.showLink = "Cached/Audio/" + songId + ".mp3";
+      song.songPicRadio = "Shared/Media/" + songId + ".jpg";
+      song.lrcLink = "Cached/Lyrics/" + songId + ".lrc";
+      fm.CachedSongList = new List<Song> { song };
+      IsoStorageHelper.Save(fm);
+    }
 
     public static Phone.Touch Touch { get { return _touch.Value; } }
 
