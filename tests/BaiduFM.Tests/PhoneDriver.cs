@@ -31,9 +31,11 @@ namespace BaiduFM.Tests
       player.Close();
       Service.Until(() => player.PlayerState == Microsoft.Phone.BackgroundAudio.PlayState.Shutdown);
       IsoStorageHelper.Clear();
-      System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication().Remove();
+      Empty(System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication(), "");
       SeedCachedSong(101);
       Console.SetOut(new Tee(Console.Out));
+      // The phone's own language for the run.
+      System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("zh-CN");
       // P9: the phone starts with no Wi-Fi and a cached song, so the app offers the offline channel.
       Environment.SetEnvironmentVariable("PHONE_NETWORK", "None");
       Phone.Touch touch = Phone.Touch.Start();
@@ -42,6 +44,17 @@ namespace BaiduFM.Tests
       Environment.SetEnvironmentVariable("PHONE_NETWORK", null);
       return touch;
     });
+
+    private static void Empty(System.IO.IsolatedStorage.IsolatedStorageFile store, string folder)
+    {
+      foreach (string file in store.GetFileNames(folder + "*"))
+        store.DeleteFile(folder + file);
+      foreach (string directory in store.GetDirectoryNames(folder + "*"))
+      {
+        Empty(store, folder + directory + "/");
+        store.DeleteDirectory(folder + directory);
+      }
+    }
 
     /// <summary>What the phone printed up to the offline prompt at its start.</summary>
     public static string Started { get; private set; }
@@ -89,6 +102,91 @@ namespace BaiduFM.Tests
 
     public static string Printed { get { lock (_screen) return _screen.ToString(); } }
 
+    public static Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer Player { get { return Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance; } }
+    public static string Playing { get { var track = Player.Track; return Player.PlayerState == Microsoft.Phone.BackgroundAudio.PlayState.Playing && track != null ? track.Title : null; } }
+    public static string PageName { get { return Touch.Page.GetType().Name; } }
+    public static System.IO.IsolatedStorage.IsolatedStorageSettings Settings { get { return System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings; } }
+
+    public static void OnPage(string name) { Service.Until(() => PageName == name); }
+
+    /// <summary>Back to the player page, with a song playing.</summary>
+    public static void Home()
+    {
+      for (int i = 0; i < 6 && PageName != "MainPage"; i++)
+      {
+        Touch.Do("back");
+        System.Threading.Thread.Sleep(100);
+      }
+      OnPage("MainPage");
+      if (Playing == null)
+        Touch.Do("tap albumImage");
+      Service.Until(() => Playing != null, 15);
+    }
+
+    /// <summary>Listens to a channel picked on the channels page.</summary>
+    public static void Listen(string channelName)
+    {
+      Home();
+      if (BaiduFM.App.FM.CurrentChannel != null && BaiduFM.App.FM.CurrentChannel.channelName == channelName)
+        return;
+      Touch.Do("tap channelInfo");
+      OnPage("ChannelsPage");
+      Touch.Do("pick longListSelector " + BaiduFM.App.FM.PublicChannelList.FindIndex(c => c.channelName == channelName));
+      OnPage("MainPage");
+      Service.Until(() => BaiduFM.App.FM.CurrentChannel.channelName == channelName && Playing != null && Playing == BaiduFM.App.FM.CurrentSong.songName, 15);
+    }
+
+    /// <summary>Opens the cache page; the first time the phone is off Wi-Fi, so the page asks, and the prompt is answered OK.</summary>
+    public static string CachePage()
+    {
+      Home();
+      bool first = FirstCacheOpen == null;
+      if (first)
+        Environment.SetEnvironmentVariable("PHONE_NETWORK", "None");
+      string printed = Do("tap CacheMenuItem", "wait 0.3");
+      if (first)
+      {
+        printed += Do("ok");
+        Environment.SetEnvironmentVariable("PHONE_NETWORK", null);
+        FirstCacheOpen = printed;
+      }
+      OnPage("CachePage");
+      return printed;
+    }
+
+    public static string FirstCacheOpen { get; private set; }
+
+    /// <summary>Caches songs by the app's CacheHelper until there are as many as asked.</summary>
+    public static void Cached(int count)
+    {
+      var songs = new List<Song>();
+      foreach (int channel in new[] { 1, 2, 3 })
+      {
+        var fm = new FM();
+        bool completed = false;
+        fm.OnNewListCompleted += (s, e) => completed = true;
+        fm.SwitchChannel(channel);
+        Service.Until(() => completed);
+        songs.AddRange(fm.SongList.Where(x => !fm.IsInvalid(x)));
+      }
+      foreach (Song song in songs)
+      {
+        if (BaiduFM.App.FM.CachedSongList.Count >= count)
+          return;
+        if (BaiduFM.CacheHelper.IsInCachedList(song.songId))
+          continue;
+        OnUi(() => BaiduFM.CacheHelper.CacheSong(song));
+        Service.Until(() => BaiduFM.CacheHelper.IsInCachedList(song.songId) && !Microsoft.Phone.BackgroundTransfer.BackgroundTransferService.Requests.Any());
+      }
+    }
+
+    public static void OnUi(Action action)
+    {
+      var done = new System.Threading.ManualResetEventSlim();
+      Deployment.Current.Dispatcher.BeginInvoke(() => { try { action(); } finally { done.Set(); } });
+      Assert.True(done.Wait(10000));
+    }
+
     public static T Element<T>(string name) where T : class
     {
       return Touch.Page.FindName(name) as T;
@@ -97,7 +195,7 @@ namespace BaiduFM.Tests
     public static string Text(string name)
     {
       object element = Touch.Page.FindName(name);
-      return element is TextBlock ? ((TextBlock)element).Text : element is ContentControl ? Convert.ToString(((ContentControl)element).Content) : null;
+      return element is TextBlock ? ((TextBlock)element).Text : element is TextBox ? ((TextBox)element).Text : element is ContentControl ? Convert.ToString(((ContentControl)element).Content) : null;
     }
 
     private class Tee : TextWriter
