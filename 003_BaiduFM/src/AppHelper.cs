@@ -74,8 +74,9 @@ namespace BaiduFM
                 { }
             }
             // The list is saved straight away so the removal persists even if some files could not
-            // be deleted.
-            App.FM.CachedSongList.Remove(song);
+            // be deleted. It is matched by songId: a restore replaces the list's Song objects, so the
+            // page's row may hold another instance of the same song.
+            App.FM.CachedSongList.RemoveAll(cached => cached.songId == song.songId);
             IsoStorageHelper.Save(App.FM);
         }
 

@@ -11,12 +11,21 @@ using Xunit.Abstractions;
 
 namespace BaiduFM.Tests
 {
-  /// <summary>Test collections run by name, so the phone's app (started once, as a phone process keeps its state) comes last.</summary>
+  /// <summary>
+  /// The library and agent tests run first; then the phone's app, started once as a phone process keeps
+  /// its state: its start, its jobs, and last the back key that closes it.
+  /// </summary>
   public class ByName : ITestCollectionOrderer
   {
     public IEnumerable<ITestCollection> OrderTestCollections(IEnumerable<ITestCollection> testCollections)
     {
-      return testCollections.OrderBy(c => c.DisplayName, StringComparer.Ordinal);
+      return testCollections.OrderBy(Rank).ThenBy(c => c.DisplayName, StringComparer.Ordinal);
+    }
+
+    private static int Rank(ITestCollection collection)
+    {
+      string name = collection.DisplayName;
+      return name.Contains(".PhoneStart") ? 1 : name.Contains(".PhoneExit") ? 3 : name.Contains(".Phone") ? 2 : 0;
     }
   }
 
@@ -27,11 +36,10 @@ namespace BaiduFM.Tests
     private static readonly Lazy<Phone.Touch> _touch = new Lazy<Phone.Touch>(() =>
     {
       Service.Until(() => Service.Fm != null);
+      Empty(System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication());
       var player = Microsoft.Phone.BackgroundAudio.BackgroundAudioPlayer.Instance;
       player.Close();
       Service.Until(() => player.PlayerState == Microsoft.Phone.BackgroundAudio.PlayState.Shutdown);
-      IsoStorageHelper.Clear();
-      Empty(System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication(), "");
       SeedCachedSong(101);
       Console.SetOut(new Tee(Console.Out));
       // The phone's own language for the run.
@@ -45,15 +53,14 @@ namespace BaiduFM.Tests
       return touch;
     });
 
-    private static void Empty(System.IO.IsolatedStorage.IsolatedStorageFile store, string folder)
+    /// <summary>Removes everything in the isolated store (a phone with the app newly installed).</summary>
+    private static void Empty(System.IO.IsolatedStorage.IsolatedStorageFile store)
     {
-      foreach (string file in store.GetFileNames(folder + "*"))
-        store.DeleteFile(folder + file);
-      foreach (string directory in store.GetDirectoryNames(folder + "*"))
-      {
-        Empty(store, folder + directory + "/");
-        store.DeleteDirectory(folder + directory);
-      }
+      string root = (string)store.GetType().GetProperty("RootDirectory", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(store);
+      foreach (string directory in Directory.GetDirectories(root))
+        Directory.Delete(directory, true);
+      foreach (string file in Directory.GetFiles(root))
+        File.Delete(file);
     }
 
     /// <summary>What the phone printed up to the offline prompt at its start.</summary>
@@ -120,7 +127,22 @@ namespace BaiduFM.Tests
       OnPage("MainPage");
       if (Playing == null)
         Touch.Do("tap albumImage");
+      for (int i = 0; i < 30 && Playing == null; i++)
+        System.Threading.Thread.Sleep(100);
+      if (Playing == null && BaiduFM.App.FM.CurrentChannel != null && BaiduFM.App.FM.CurrentChannel.channelName == "Pop")
+        Touch.Do("tap NextButton");
+      else if (Playing == null)
+        Pick("Pop");
       Service.Until(() => Playing != null, 15);
+    }
+
+    private static void Pick(string channelName)
+    {
+      Touch.Do("tap channelInfo");
+      OnPage("ChannelsPage");
+      Service.Until(() => Do("show").Contains("longListSelector: list, " + BaiduFM.App.FM.PublicChannelList.Count + " rows"));
+      Touch.Do("pick longListSelector " + BaiduFM.App.FM.PublicChannelList.FindIndex(c => c.channelName == channelName));
+      OnPage("MainPage");
     }
 
     /// <summary>Listens to a channel picked on the channels page.</summary>
@@ -129,10 +151,7 @@ namespace BaiduFM.Tests
       Home();
       if (BaiduFM.App.FM.CurrentChannel != null && BaiduFM.App.FM.CurrentChannel.channelName == channelName)
         return;
-      Touch.Do("tap channelInfo");
-      OnPage("ChannelsPage");
-      Touch.Do("pick longListSelector " + BaiduFM.App.FM.PublicChannelList.FindIndex(c => c.channelName == channelName));
-      OnPage("MainPage");
+      Pick(channelName);
       Service.Until(() => BaiduFM.App.FM.CurrentChannel.channelName == channelName && Playing != null && Playing == BaiduFM.App.FM.CurrentSong.songName, 15);
     }
 
@@ -159,8 +178,9 @@ namespace BaiduFM.Tests
     /// <summary>Caches songs by the app's CacheHelper until there are as many as asked.</summary>
     public static void Cached(int count)
     {
+      Home();
       var songs = new List<Song>();
-      foreach (int channel in new[] { 1, 2, 3 })
+      foreach (int channel in new[] { 3, 101, 2, 1 })
       {
         var fm = new FM();
         bool completed = false;
@@ -173,10 +193,12 @@ namespace BaiduFM.Tests
       {
         if (BaiduFM.App.FM.CachedSongList.Count >= count)
           return;
-        if (BaiduFM.CacheHelper.IsInCachedList(song.songId))
+        // A song cached before stays on the caching list until "delete all"; 104 is the download test's.
+        if (BaiduFM.CacheHelper.IsInCachedList(song.songId) || BaiduFM.CacheHelper.IsInCachingList(song.songId) || song.songId == 104)
           continue;
         OnUi(() => BaiduFM.CacheHelper.CacheSong(song));
         Service.Until(() => BaiduFM.CacheHelper.IsInCachedList(song.songId) && !Microsoft.Phone.BackgroundTransfer.BackgroundTransferService.Requests.Any());
+        System.Threading.Thread.Sleep(300);
       }
     }
 

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace BaiduFM.Tests
 {
-  public class PhoneListenTests
+  public class PhoneStartTests
   {
     [Fact]
     public void WithoutWiFiTheAppOffersTheOfflineChannelAndOkSwitchesToIt()
