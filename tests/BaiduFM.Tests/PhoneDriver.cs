@@ -119,10 +119,11 @@ namespace BaiduFM.Tests
     /// <summary>Back to the player page, with a song playing.</summary>
     public static void Home()
     {
+      OnUi(() => { }); // navigations already asked for happen first
       for (int i = 0; i < 6 && PageName != "MainPage"; i++)
       {
         Touch.Do("back");
-        System.Threading.Thread.Sleep(100);
+        OnUi(() => { });
       }
       OnPage("MainPage");
       if (Playing == null)
