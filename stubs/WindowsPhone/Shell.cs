@@ -1,4 +1,4 @@
-// Stand-in for the Windows Phone platform: the app's Start tile and the music hub's history.
+// Stand-in for the Windows Phone platform: the app's lifetime, app bar, status tray, Start tile and the music hub's history.
 using System;
 using System.Collections;
 using System.Collections.Generic;
