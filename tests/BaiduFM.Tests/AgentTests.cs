@@ -99,6 +99,17 @@ namespace BaiduFM.Tests
     }
 
     [Fact]
+    public void AFatalErrorAbortsAndResetsTheTile()
+    {
+      FM fm = SavedList(3);
+      Play("http://ting.baidu.com/data2/lrc/101.lrc", fm.CurrentSong); // answered, but not audio
+      Service.Until(() => _player.PlayerState == PlayState.Error);
+      System.Threading.Thread.Sleep(300);
+      Assert.Equal(PlayState.Error, _player.PlayerState);
+      Assert.Equal("", ShellTile.ActiveTiles.First().Shown.BackContent);
+    }
+
+    [Fact]
     public void APlaybackErrorSkipsToTheNextSong()
     {
       FM fm = SavedList(3);

@@ -59,6 +59,24 @@ namespace BaiduFM.Tests
     }
 
     [Fact]
+    public void HelpersBuildUrlsAndReadJsonForgivingly()
+    {
+      var parameters = new ParameterContainer();
+      parameters.Add("artistName", "Mara Vale");
+      parameters.Add("size", "8");
+      parameters.Add("size", "5");
+      Assert.Equal(2, parameters.Count);
+      Assert.Equal("http://ting.baidu.com/data/fm/artistChannel?artistName=Mara%20Vale&size=5", UrlHelper.ConstructUrl(FM.ArtistChannelUrl, parameters));
+
+      Assert.Null(JSonHelper.Parse<SongResult>("<html>"));
+      Assert.Null(JSonHelper.Parse<SongResult>(""));
+      var result = JSonHelper.Parse<SongResult>("{\"errorCode\":22000,\"data\":{\"songList\":[{\"songId\":7,\"songName\":\"歌\"}]}}", System.Text.Encoding.Unicode);
+      Assert.Equal(22000, result.errorCode);
+      Assert.Equal("歌", result.data.songList[0].songName);
+      Assert.Equal("", JSonHelper.ToString(null));
+    }
+
+    [Fact]
     public void OfflineChannelPlaysCachedSongsFromARandomOne()
     {
       var fm = new FM { ChannelId = FM.OFFLINE_CHANNEL_ID, CachedSongList = new List<Song> { NewSong(1), NewSong(2), NewSong(3) } };
