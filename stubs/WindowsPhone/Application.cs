@@ -84,7 +84,6 @@ namespace System.Windows
   public class Content
   {
     public double ActualWidth { get { return 480; } }
-    public double ActualHeight { get { return 800; } }
   }
 
   /// <summary>The phone's side of the app: its frame (made by the app), started by the phone.</summary>

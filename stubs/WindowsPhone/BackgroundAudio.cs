@@ -118,6 +118,8 @@ namespace Microsoft.Phone.BackgroundAudio
           SetState(PlayState.Stopped);
           return;
         }
+        // The new track is loading: the player no longer plays the old one.
+        SetState(PlayState.BufferingStarted);
         ThreadPool.QueueUserWorkItem(_ => Open(value, opening));
       }
     }
@@ -296,7 +298,14 @@ namespace Microsoft.Phone.BackgroundAudio
         if (PlayStateChanged != null)
           PlayStateChanged(this, EventArgs.Empty);
       });
-      _requests.Add(agent => agent.OnPlayStateChanged(this, track, state));
+      _requests.Add(agent =>
+      {
+        // A track that ended while the agent was busy, and was replaced meanwhile, is not reported.
+        if (state == PlayState.TrackEnded && track != _track)
+          agent.NotifyComplete();
+        else
+          agent.OnPlayStateChanged(this, track, state);
+      });
     }
 
     /// <summary>The audio service: it finds the agent named in WMAppManifest.xml and runs one request at a time.</summary>

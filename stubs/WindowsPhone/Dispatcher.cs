@@ -32,19 +32,9 @@ namespace System.Windows.Threading
       _thread.Start();
     }
 
-    public bool CheckAccess()
-    {
-      return Thread.CurrentThread == _thread;
-    }
-
     public void BeginInvoke(Action action)
     {
       _queue.Add(action);
-    }
-
-    public void BeginInvoke(Delegate method, params object[] args)
-    {
-      _queue.Add(() => method.DynamicInvoke(args));
     }
 
     private void Run()

@@ -71,9 +71,7 @@ namespace System.Windows
     public event RoutedEventHandler LostFocus;
 
     internal void RaiseTap() { if (Tap != null) Tap(this, new GestureEventArgs()); }
-    internal bool HasTap { get { return Tap != null; } }
     internal void RaiseDoubleTap() { if (DoubleTap != null) DoubleTap(this, new GestureEventArgs()); }
-    internal bool HasDoubleTap { get { return DoubleTap != null; } }
     internal void RaiseMouse(string kind, Point position)
     {
       var handler = kind == "enter" ? MouseEnter : kind == "leave" ? MouseLeave : MouseMove;
@@ -359,8 +357,6 @@ namespace System.Windows.Controls
   public class ItemCollection : List<object>
   {
   }
-
-  public class ListBoxItem : ContentControl { }
 
   public class ListBox : ItemsControl
   {

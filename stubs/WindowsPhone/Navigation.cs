@@ -43,7 +43,6 @@ namespace System.Windows.Navigation
     internal NavigationService(Microsoft.Phone.Controls.PhoneApplicationFrame frame) { _frame = frame; }
 
     public bool CanGoBack { get { return _frame.BackStack.Count > 0; } }
-    public Uri CurrentSource { get { return _frame.Source; } }
 
     public bool Navigate(Uri source)
     {

@@ -75,16 +75,6 @@ namespace System.IO.IsolatedStorage
     }
 
     public bool Contains(string key) { return _values.ContainsKey(key); }
-    public bool Remove(string key) { return _values.Remove(key); }
-    public void Add(string key, object value) { _values.Add(key, value); }
-
-    public bool TryGetValue<T>(string key, out T value)
-    {
-      object found;
-      bool has = _values.TryGetValue(key, out found);
-      value = has ? (T)found : default(T);
-      return has;
-    }
 
     public void Save()
     {
@@ -92,15 +82,6 @@ namespace System.IO.IsolatedStorage
       using (var writer = new StreamWriter(store.OpenFile(FileName, FileMode.Create, FileAccess.Write)))
         foreach (var pair in _values.Where(p => p.Value != null))
           writer.WriteLine(Uri.EscapeDataString(pair.Key) + "\t" + pair.Value.GetType().FullName + "\t" + Uri.EscapeDataString(Convert.ToString(pair.Value, CultureInfo.InvariantCulture)));
-    }
-
-    /// <summary>Forgets the values held and saved: the phone's "uninstall".</summary>
-    internal static void Reset()
-    {
-      using (var store = IsolatedStorageFile.GetUserStoreForApplication())
-        if (store.FileExists(FileName))
-          store.DeleteFile(FileName);
-      _settings = null;
     }
 
     public IEnumerator<KeyValuePair<string, object>> GetEnumerator() { return _values.GetEnumerator(); }

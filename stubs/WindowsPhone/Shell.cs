@@ -36,8 +36,6 @@ namespace Microsoft.Phone.Shell
       IsClosed = true;
       Console.WriteLine("[phone] app closed");
     }
-    internal void Activate() { if (Activated != null) Activated(this, new ActivatedEventArgs()); }
-    internal void Deactivate() { if (Deactivated != null) Deactivated(this, new DeactivatedEventArgs()); }
   }
 
   [ContentProperty("Buttons")]
@@ -122,12 +120,6 @@ namespace Microsoft.Devices
     public Stream ImageStream { get; set; }
     public string Source { get; set; }
     public string Title { get; set; }
-    public IDictionary<string, string> PlayerContext { get; private set; }
-
-    public MediaHistoryItem()
-    {
-      PlayerContext = new Dictionary<string, string>();
-    }
 
     /// <summary>The hub keeps the title and a copy of the picture, read from the stream's position.</summary>
     internal MediaHistoryItem Copy()
@@ -135,10 +127,7 @@ namespace Microsoft.Devices
       var image = new MemoryStream();
       ImageStream.CopyTo(image);
       image.Position = 0;
-      var copy = new MediaHistoryItem { ImageStream = image, Source = Source, Title = Title };
-      foreach (var pair in PlayerContext)
-        copy.PlayerContext[pair.Key] = pair.Value;
-      return copy;
+      return new MediaHistoryItem { ImageStream = image, Source = Source, Title = Title };
     }
   }
 
