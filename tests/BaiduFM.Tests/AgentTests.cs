@@ -88,6 +88,10 @@ namespace BaiduFM.Tests
       Service.Until(() => _player.PlayerState == PlayState.Paused);
       _player.Position = TimeSpan.FromSeconds(7);
       Service.Until(() => _player.Position == TimeSpan.FromSeconds(7));
+      _player.FastForward();
+      Service.Until(() => _player.Position == TimeSpan.FromSeconds(17));
+      _player.Rewind();
+      Service.Until(() => _player.Position == TimeSpan.FromSeconds(7));
       _player.Play();
       UntilPlaying("City Rain");
       Assert.True(_player.Position >= TimeSpan.FromSeconds(7));
