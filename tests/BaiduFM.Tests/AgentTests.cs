@@ -19,11 +19,7 @@ namespace BaiduFM.Tests
       Service.Until(() => Service.Fm != null);
       _player.Close();
       Service.Until(() => _player.PlayerState == PlayState.Shutdown);
-      var fm = new FM { Volume = 0.3 };
-      bool completed = false;
-      fm.OnNewListCompleted += (s, e) => completed = true;
-      fm.SwitchChannel(channelId);
-      Service.Until(() => completed);
+      FM fm = Service.NewList(channelId, new FM { Volume = 0.3 });
       IsoStorageHelper.Save(fm);
       return fm;
     }

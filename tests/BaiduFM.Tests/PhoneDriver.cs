@@ -69,11 +69,7 @@ namespace BaiduFM.Tests
     /// <summary>A song cached as CacheHelper leaves it (audio, pictures, lyric), on the saved list of channel 1.</summary>
     private static void SeedCachedSong(int songId)
     {
-      var fm = new FM();
-      bool completed = false;
-      fm.OnNewListCompleted += (s, e) => completed = true;
-      fm.SwitchChannel(1);
-      Service.Until(() => completed);
+      FM fm = Service.NewList(1);
       Song song = fm.SongList.First(x => x.songId == songId);
       var client = new System.Net.WebClient();
       var store = System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication();
@@ -176,21 +172,15 @@ namespace BaiduFM.Tests
 
     public static string FirstCacheOpen { get; private set; }
 
+    /// <summary>The valid songs of channels 3, 101, 2 and 1, fetched once.</summary>
+    private static readonly Lazy<List<Song>> _songs = new Lazy<List<Song>>(() => new[] { 3, 101, 2, 1 }
+      .Select(channel => Service.NewList(channel)).SelectMany(fm => fm.SongList.Where(x => !fm.IsInvalid(x))).ToList());
+
     /// <summary>Caches songs by the app's CacheHelper until there are as many as asked.</summary>
     public static void Cached(int count)
     {
       Home();
-      var songs = new List<Song>();
-      foreach (int channel in new[] { 3, 101, 2, 1 })
-      {
-        var fm = new FM();
-        bool completed = false;
-        fm.OnNewListCompleted += (s, e) => completed = true;
-        fm.SwitchChannel(channel);
-        Service.Until(() => completed);
-        songs.AddRange(fm.SongList.Where(x => !fm.IsInvalid(x)));
-      }
-      foreach (Song song in songs)
+      foreach (Song song in _songs.Value)
       {
         if (BaiduFM.App.FM.CachedSongList.Count >= count)
           return;

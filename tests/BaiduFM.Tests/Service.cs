@@ -18,6 +18,17 @@ namespace BaiduFM.Tests
 
     public static FmService Fm { get { return _fm.Value; } }
 
+    /// <summary>A new list of the channel, loaded through the stand-in.</summary>
+    public static Baidu.API.FM NewList(int channelId, Baidu.API.FM fm = null)
+    {
+      fm = fm ?? new Baidu.API.FM();
+      bool completed = false;
+      fm.OnNewListCompleted += (s, e) => completed = true;
+      fm.SwitchChannel(channelId);
+      Until(() => completed);
+      return fm;
+    }
+
     public static int Count(string request)
     {
       return Fm.Requests.Count(r => r.StartsWith(request));
