@@ -22,7 +22,7 @@ class Program
 
     fm.SwitchChannel(args.Length > 0 ? int.Parse(args[0]) : 1);
     done.WaitOne(10000);
-    Console.WriteLine("on {0}, {1} songs; now: {2} - {3}", fm.CurrentChannel.channelName, fm.SongList.Count, fm.CurrentSong.artistName, fm.CurrentSong.songName);
+    Console.WriteLine("on {0}, {1} songs; now: {2} - {3}", fm.CurrentChannel != null ? fm.CurrentChannel.channelName : fm.ChannelId.ToString(), fm.SongList.Count, fm.CurrentSong.artistName, fm.CurrentSong.songName);
     fm.SkipNextSong();
     Console.WriteLine("next: {0} - {1}", fm.CurrentSong.artistName, fm.CurrentSong.songName);
 

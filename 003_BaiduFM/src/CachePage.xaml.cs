@@ -388,7 +388,7 @@ namespace BaiduFM
             if (App.FM.CachedSongList == null || 
                 App.FM.CachedSongList.Count == 0 ||                
                 _syncState ||
-                MessageBox.Show(AppResources.DeleteAllWarning, App.Name, MessageBoxButton.OKCancel)
+                MessageBox.Show(string.Format(AppResources.DeleteAllWarning, App.FM.CachedSongList.Count), App.Name, MessageBoxButton.OKCancel)
                     != MessageBoxResult.OK)
             {
                 return;
@@ -468,9 +468,11 @@ namespace BaiduFM
             // The player is closed before the current song and channel change, so playback
             // restarts from the offline channel with this song.
             BackgroundAudioPlayer.Instance.Close();
-            App.FM.CurrentSong = song;
             App.FM.SwitchChannel(FM.OFFLINE_CHANNEL_ID);
+            App.FM.CurrentSong = song;
             IsoStorageHelper.Save(App.FM);
+            // The switch has started a random cached song; the player is given this one instead.
+            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri(song.showLink, UriKind.RelativeOrAbsolute), song.songName, song.artistName, song.albumName, new Uri(song.songPicBig, UriKind.RelativeOrAbsolute), "", EnabledPlayerControls.SkipNext | EnabledPlayerControls.Pause);
 
             // The channel id is also saved to application settings, separately from the saved FM
             // state.

@@ -72,10 +72,12 @@ namespace BaiduFM
             // Playback is closed before the current song and channel change, so the player does
             // not keep the previous track.
             BackgroundAudioPlayer.Instance.Close();
-            App.FM.CurrentSong = song;
             App.FM.SwitchChannel(FM.OFFLINE_CHANNEL_ID);
+            App.FM.CurrentSong = song;
             // The state is saved, then the channel id, so both reflect the new offline channel.
             IsoStorageHelper.Save(App.FM);
+            // The switch has started a random cached song; the player is given this one instead.
+            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri(song.showLink, UriKind.RelativeOrAbsolute), song.songName, song.artistName, song.albumName, new Uri(song.songPicBig, UriKind.RelativeOrAbsolute), "", EnabledPlayerControls.SkipNext | EnabledPlayerControls.Pause);
             IsolatedStorageSettings.ApplicationSettings["ChannelId"] = App.FM.ChannelId;
             IsolatedStorageSettings.ApplicationSettings.Save();
         }

@@ -118,12 +118,15 @@ namespace FmServer
       else if (found != null && parts[1] == "pic")
       {
         context.Response.ContentType = "image/png";
+        context.Response.ContentLength = BlankPicture.Length;
         await context.Response.Body.WriteAsync(BlankPicture);
       }
       else if (found != null && parts[1] == "music")
       {
+        byte[] wave = SilentWave((int)found["seconds"]);
         context.Response.ContentType = "audio/wav";
-        await context.Response.Body.WriteAsync(SilentWave((int)found["seconds"]));
+        context.Response.ContentLength = wave.Length;
+        await context.Response.Body.WriteAsync(wave);
       }
       else
       {

@@ -44,9 +44,19 @@ namespace System.Windows.Navigation
 
     public bool CanGoBack { get { return _frame.BackStack.Count > 0; } }
 
+    private Uri _pending;
+
+    /// <summary>A navigation asked for while another is still pending replaces it.</summary>
     public bool Navigate(Uri source)
     {
-      Deployment.Current.Dispatcher.BeginInvoke(() => _frame.Show(source));
+      _pending = source;
+      Deployment.Current.Dispatcher.BeginInvoke(() =>
+      {
+        if (!ReferenceEquals(_pending, source))
+          return;
+        _pending = null;
+        _frame.Show(source);
+      });
       return true;
     }
 

@@ -20,11 +20,15 @@ namespace BaiduFM.Tests
       return BaiduFM.App.FM.CachedSongList.FindIndex(s => which(s));
     }
 
-    private static void PlayFromCache()
+    /// <summary>"play" on the list's last row that is not playing: that song plays on the offline channel.</summary>
+    private static void PlayFromCache(string list)
     {
-      PhoneDriver.Do("menu CachedListBox 0 play");
+      int row = BaiduFM.App.FM.CachedSongList.FindLastIndex(s => !BaiduFM.AppHelper.IsPlayingSong(s));
+      int songId = BaiduFM.App.FM.CachedSongList[row].songId;
+      PhoneDriver.Do("menu " + list + " " + row + " play");
       Playing();
       Assert.Equal(FM.OFFLINE_CHANNEL_ID, BaiduFM.App.FM.ChannelId);
+      Assert.Equal(songId, BaiduFM.App.FM.CurrentSong.songId);
     }
 
     /// <summary>A cached song plays, and the page has settled on it.</summary>
@@ -46,12 +50,12 @@ namespace BaiduFM.Tests
       PhoneDriver.Listen("Rock");
       Assert.Equal(104, BaiduFM.App.FM.CurrentSong.songId);
       PhoneDriver.Do("tap DownloadButton");
+      PhoneDriver.CachePage(); // open while the song downloads: its progress reaches the caching row
       Service.Until(() => BaiduFM.CacheHelper.IsInCachedList(104) && Stored(104), 15);
       var saved = new FM();
       IsoStorageHelper.Restore(ref saved);
       Assert.Contains(saved.CachedSongList, s => s.songId == 104 && s.showLink == "Cached/Audio/104.mp3");
-      PhoneDriver.CachePage();
-      Assert.Contains(". City Rain | Chen Bo", PhoneDriver.Do("show"));
+      Assert.Contains(". City Rain | Chen Bo | 100% |", PhoneDriver.Do("show"));
     }
 
     [Fact]
@@ -66,7 +70,7 @@ namespace BaiduFM.Tests
       Assert.Contains("CachePivot: pivot \"BaiduFM (" + count + ")\"", shown);
       Assert.Contains("| 100% |", shown);
 
-      PlayFromCache();
+      PlayFromCache("CachedListBox");
       PhoneDriver.Do("menu CachedListBox " + Row(s => !BaiduFM.AppHelper.IsPlayingSong(s)) + " delete");
       Assert.Equal(count - 1, BaiduFM.App.FM.CachedSongList.Count);
 
@@ -77,7 +81,7 @@ namespace BaiduFM.Tests
       Service.Until(() => BaiduFM.App.FM.CachedSongList.Count == count - 3);
       Assert.Contains("CachePivot: pivot \"BaiduFM (" + (count - 3) + ")\", items: cached, caching", PhoneDriver.Do("show"));
 
-      PhoneDriver.Do("tap 全部删除", "ok");
+      Assert.Contains("确定是否要删除这" + (count - 3) + "首歌曲的缓存文件？", PhoneDriver.Do("tap 全部删除", "ok"));
       Service.Until(() => BaiduFM.App.FM.CachedSongList.Count == 0 && PhoneDriver.Text("CachePivot") == null);
       Assert.Contains("CachedListBox: list, 0 rows", PhoneDriver.Do("show"));
       Assert.Empty(System.IO.IsolatedStorage.IsolatedStorageFile.GetUserStoreForApplication().GetFileNames("Cached/Audio/*"));
@@ -89,8 +93,7 @@ namespace BaiduFM.Tests
       PhoneDriver.OnPage("ChannelsPage");
       PhoneDriver.Do("pick longListSelector 0");
       PhoneDriver.OnPage("CachePage");
-      while (PhoneDriver.PageName == "CachePage")
-        PhoneDriver.Do("back", "wait 0.2");
+      PhoneDriver.Do("back");
       PhoneDriver.OnPage("ChannelsPage");
       PhoneDriver.Do("pick longListSelector 2");
       PhoneDriver.Home();
@@ -112,10 +115,8 @@ namespace BaiduFM.Tests
         Assert.Contains("0. " + first.songName + " | " + first.artistName + " | " + first.albumName, filtered);
       }
 
-      PhoneDriver.Do("menu SongListBox 0 play");
-      Playing();
-      Assert.Equal(FM.OFFLINE_CHANNEL_ID, BaiduFM.App.FM.ChannelId);
       PhoneDriver.Do("type SearchBox");
+      PlayFromCache("SongListBox");
       Song song = BaiduFM.App.FM.CachedSongList.First(s => !BaiduFM.AppHelper.IsPlayingSong(s));
       PhoneDriver.Do("menu SongListBox " + BaiduFM.App.FM.CachedSongList.IndexOf(song) + " delete");
       Assert.DoesNotContain(BaiduFM.App.FM.CachedSongList, s => s.songId == song.songId);
@@ -128,7 +129,7 @@ namespace BaiduFM.Tests
     {
       PhoneDriver.Cached(2);
       PhoneDriver.CachePage();
-      PlayFromCache();
+      PlayFromCache("CachedListBox");
       int playing = Row(BaiduFM.AppHelper.IsPlayingSong);
       Song kept = BaiduFM.App.FM.CachedSongList[playing];
       Assert.Contains("[message] BaiduFM: 当前播放的歌曲不支持删除。", PhoneDriver.Do("menu CachedListBox " + playing + " delete"));

@@ -74,10 +74,12 @@ namespace BaiduFM.Tests
 
       PhoneDriver.Do("tap channelInfo");
       PhoneDriver.OnPage("ChannelsPage");
+      int start = PhoneDriver.Printed.Length;
       PhoneDriver.Do("pick longListSelector 1");
       PhoneDriver.OnPage("SearchChannelPage");
       PhoneDriver.Do("type SearchBox Mara Vale", "enter SearchBox");
-      PhoneDriver.OnPage("ChannelsPage");
+      PhoneDriver.OnPage("MainPage");
+      Assert.Single(System.Text.RegularExpressions.Regex.Matches(PhoneDriver.Printed.Substring(start), "page /SearchChannelPage"));
       Assert.Equal("Mara Vale", BaiduFM.App.FM.ArtistName);
       Service.Until(() => PhoneDriver.Player.Track != null && PhoneDriver.Player.Track.Artist == "Mara Vale" && PhoneDriver.Playing != null, 15);
       PhoneDriver.Home();
