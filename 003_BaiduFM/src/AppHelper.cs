@@ -35,6 +35,14 @@ namespace BaiduFM
                 return song.showLink == BackgroundAudioPlayer.Instance.Track.Source.OriginalString;
         }
 
+        /// <summary>
+        /// Gives the background player this song's track, built as the player page builds it.
+        /// </summary>
+        public static void PlayCachedSong(Song song)
+        {
+            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri(song.showLink, UriKind.RelativeOrAbsolute), song.songName, song.artistName, song.albumName, new Uri(song.songPicBig, UriKind.RelativeOrAbsolute), "", EnabledPlayerControls.SkipNext | EnabledPlayerControls.Pause);
+        }
+
         public static void DeleteCachedSong(Song song)
         {
             if (song == null)

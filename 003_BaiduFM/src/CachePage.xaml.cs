@@ -472,7 +472,7 @@ namespace BaiduFM
             App.FM.CurrentSong = song;
             IsoStorageHelper.Save(App.FM);
             // The switch has started a random cached song; the player is given this one instead.
-            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri(song.showLink, UriKind.RelativeOrAbsolute), song.songName, song.artistName, song.albumName, new Uri(song.songPicBig, UriKind.RelativeOrAbsolute), "", EnabledPlayerControls.SkipNext | EnabledPlayerControls.Pause);
+            AppHelper.PlayCachedSong(song);
 
             // The channel id is also saved to application settings, separately from the saved FM
             // state.

@@ -77,7 +77,7 @@ namespace BaiduFM
             // The state is saved, then the channel id, so both reflect the new offline channel.
             IsoStorageHelper.Save(App.FM);
             // The switch has started a random cached song; the player is given this one instead.
-            BackgroundAudioPlayer.Instance.Track = new AudioTrack(new Uri(song.showLink, UriKind.RelativeOrAbsolute), song.songName, song.artistName, song.albumName, new Uri(song.songPicBig, UriKind.RelativeOrAbsolute), "", EnabledPlayerControls.SkipNext | EnabledPlayerControls.Pause);
+            AppHelper.PlayCachedSong(song);
             IsolatedStorageSettings.ApplicationSettings["ChannelId"] = App.FM.ChannelId;
             IsolatedStorageSettings.ApplicationSettings.Save();
         }
