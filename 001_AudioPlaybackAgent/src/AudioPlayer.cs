@@ -432,6 +432,7 @@ namespace AudioPlaybackAgent
 
         void UpdateMusicVideosHubPlayingTileCallback(IAsyncResult asynchronousResult)
         {
+            bool queued = false;
             try
             {
                 HttpWebRequest request;
@@ -446,6 +447,7 @@ namespace AudioPlaybackAgent
                         try
                         {
                             // Buffered first: the response stream cannot seek, and UpdateMediaHistoryItem rewinds it.
+                            using (response)
                             using (Stream stream = new MemoryStream())
                             {
                                 response.GetResponseStream().CopyTo(stream);
@@ -455,7 +457,13 @@ namespace AudioPlaybackAgent
                         catch 
                         { 
                         }
+                        finally
+                        {
+                            // Completion follows the history update.
+                            NotifyComplete();
+                        }
                     }));
+                    queued = true;
                 }
                 catch
                 {
@@ -463,9 +471,9 @@ namespace AudioPlaybackAgent
             }
             finally
             {
-                // Completion fires here, while the dispatcher lambda that writes the history may
-                // not have run yet.
-                NotifyComplete();
+                // Without a queued history update, completion fires here.
+                if (!queued)
+                    NotifyComplete();
             }
         }
 

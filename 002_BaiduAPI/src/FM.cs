@@ -38,6 +38,7 @@ namespace Baidu.API
     public List<Song> SongList { get; set; }
     public List<Song> CachedSongList { get; set; }
     private int _songIndex = 0;
+    private bool _isRetrying = false;
     public string ArtistName { get; set; }
 
     /// <summary>
@@ -120,8 +121,8 @@ namespace Baidu.API
     }
 
     /// <summary>
-    /// First stage: an XML list of song ids. An empty, unparsable or zero-length result stops here
-    /// without raising any event.
+    /// First stage: an XML list of song ids. An unparsable result is handled as a failed request;
+    /// an empty or zero-length result stops here without raising any event.
     /// </summary>
     private void httpHelper_NewListReceivedEvent(object sender, ReceivedEventArgs e)
     {
@@ -146,8 +147,10 @@ namespace Baidu.API
           }
         }
       }
-      catch
+      catch (Exception ex)
       {
+        httpHelper_NewListErrorEvent(sender, new ErrorEventArgs(ex.Message, ex));
+        return;
       }
       
       if (song_result == null)
@@ -176,12 +179,14 @@ namespace Baidu.API
     }
 
     /// <summary>
-    /// Retries straight away with a random batch size of 5 to 14 before reporting the error, so a
-    /// persistent failure keeps retrying.
+    /// Retries once straight away with a random batch size of 5 to 14 before reporting the error;
+    /// when the retry fails too, the error is only reported, and the next call may retry again.
     /// </summary>
     private void httpHelper_NewListErrorEvent(object sender, ErrorEventArgs e)
     {
-      NewList(new Random().Next(5, 15));
+      _isRetrying = !_isRetrying;
+      if (_isRetrying)
+        NewList(new Random().Next(5, 15));
         if (OnNewListError != null)
         {
             OnNewListError(sender, e);
@@ -203,6 +208,7 @@ namespace Baidu.API
         return;
       }
 
+      _isRetrying = false;
       SongList = song_result.data.songList;
       SongIndex = 0;
       // Starts at the first song that passes IsInvalid. If none passes, a new batch is requested,
@@ -249,7 +255,9 @@ namespace Baidu.API
 
     private void httpHelper_NewSongsErrorEvent(object sender, ErrorEventArgs e)
     {
-      NewList(new Random().Next(5, 15));
+      _isRetrying = !_isRetrying;
+      if (_isRetrying)
+        NewList(new Random().Next(5, 15));
         if (OnNewListError != null)
         {
             OnNewListError(sender, e);
@@ -327,11 +335,9 @@ namespace Baidu.API
 
     private string GetRandomString()
     {
-      // Produces "0." followed by 16 digits. Math.Abs cannot overflow here, because Next's upper
-      // bound is exclusive and int.MinValue is never negative-overflowed... a result of
-      // int.MinValue is possible, since the lower bound is inclusive, and then Math.Abs throws
-      // OverflowException.
-      return "0." + Math.Abs(new Random().Next(int.MinValue, int.MaxValue)).ToString("D16");
+      // Produces "0." followed by 16 digits. The lower bound is inclusive, so it starts above
+      // int.MinValue, whose absolute value does not fit in an int.
+      return "0." + Math.Abs(new Random().Next(int.MinValue + 1, int.MaxValue)).ToString("D16");
     }
 
     private int _channelId = 1;
@@ -432,13 +438,20 @@ namespace Baidu.API
     private void RateSong()
     {
       HttpHelper helper = new HttpHelper();
-      helper.Post("http://ting.baidu.com/data/user/collection");
+      helper.Post("http://ting.baidu.com/data/user/collection", SongIdParameter());
     }
 
     private void UnrateSong()
     {
       HttpHelper helper = new HttpHelper();
-      helper.Post("http://ting.baidu.com/data/user/deleteCollection");
+      helper.Post("http://ting.baidu.com/data/user/deleteCollection", SongIdParameter());
+    }
+
+    private ParameterContainer SongIdParameter()
+    {
+      ParameterContainer parameters = new ParameterContainer();
+      parameters.Add("songIds", CurrentSong.songId.ToString());
+      return parameters;
     }
 
     /// <summary>
@@ -683,8 +696,13 @@ namespace Baidu.API
       httpHelper.Get(@"https://passport.baidu.com/?logout");
     }
 
+    /// <summary>
+    /// User is the data of the answer, and stays null when the answer holds no user.
+    /// </summary>
     private void httpAgent_LoginReceived(object sender, ReceivedEventArgs e)
     {
+      UserResult userResult = JSonHelper.Parse<UserResult>(e.Result, Encoding.Unicode);
+      User = userResult != null ? userResult.data : null;
       if (OnLoginCompleted != null)
       {
         OnLoginCompleted();

@@ -28,14 +28,34 @@ namespace Baidu.API
       request.BeginGetResponse(AsynGetResponse, request);
     }
 
-    public void Post(string url)
+    public void Post(string url, ParameterContainer param = null)
     {
       var request = (HttpWebRequest)WebRequest.Create(url);
       request.Method = "POST";
       request.ContentType = "application/x-www-form-urlencoded";
       request.Accept = "text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8";
       request.Headers["Referer"] = "http://www.baidu.com";
-      request.BeginGetResponse(AsynGetResponse, request);
+      if (param == null)
+      {
+        request.BeginGetResponse(AsynGetResponse, request);
+        return;
+      }
+      // The form data is written as the request body before the response is asked for.
+      request.BeginGetRequestStream(aResult =>
+      {
+        try
+        {
+          using (StreamWriter writer = new StreamWriter(request.EndGetRequestStream(aResult)))
+          {
+            writer.Write(param.ToString());
+          }
+          request.BeginGetResponse(AsynGetResponse, request);
+        }
+        catch (Exception ex)
+        {
+          Deployment.Current.Dispatcher.BeginInvoke(() => { OnError(new ErrorEventArgs(ex.Message, ex)); });
+        }
+      }, request);
     }
 
 

@@ -53,9 +53,7 @@ namespace Baidu.API
       StringBuilder parameter = new StringBuilder();
       foreach (string name in _parameterContainer.Keys)
       {
-        // EscapeUriString leaves '&', '=' and '+' unescaped, so values containing them split or
-        // alter the query.
-        parameter.Append(Uri.EscapeUriString(name) + "=" + Uri.EscapeUriString(_parameterContainer[name]) + "&");
+        parameter.Append(Uri.EscapeDataString(name) + "=" + Uri.EscapeDataString(_parameterContainer[name]) + "&");
       }
       parameter.Remove(parameter.Length - 1, 1);
 

@@ -23,6 +23,8 @@ namespace FmServer
     public readonly ConcurrentQueue<string> Requests = new ConcurrentQueue<string>();
     /// <summary>Path → how many of the next requests to it fail with HTTP 500 (songlink: answer errorCode 22005).</summary>
     public readonly ConcurrentDictionary<string, int> Failures = new ConcurrentDictionary<string, int>();
+    /// <summary>The song ids rated as liked: collection adds the posted songIds, deleteCollection removes them.</summary>
+    public readonly ConcurrentDictionary<string, bool> Liked = new ConcurrentDictionary<string, bool>();
 
     private readonly JsonObject _catalog;
     public WebApplication App { get; private set; }
@@ -106,6 +108,8 @@ namespace FmServer
           return;
         case "/data/user/collection":
         case "/data/user/deleteCollection":
+          foreach (string id in request.HasFormContentType ? (await request.ReadFormAsync())["songIds"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries) : new string[0])
+            if (path.EndsWith("/collection")) Liked[id] = true; else Liked.TryRemove(id, out _);
           await Json(context, new JsonObject { ["errorCode"] = 22000 });
           return;
       }

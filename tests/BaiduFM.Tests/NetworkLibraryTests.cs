@@ -56,6 +56,20 @@ namespace BaiduFM.Tests
     }
 
     [Fact]
+    public void AFailedRetryIsReportedAndNotRetriedAgain()
+    {
+      var fm = NewFM();
+      int ids = Service.Count("GET /data/fm/channel?id=1");
+      _service.Failures["/data/fm/channel"] = 3;
+      fm.SwitchChannel(1);
+      Service.Until(() => _errors >= 2);
+      System.Threading.Thread.Sleep(500);
+      _service.Failures["/data/fm/channel"] = 0;
+      Assert.Equal(ids + 2, Service.Count("GET /data/fm/channel?id=1"));
+      Assert.Equal(0, _completed);
+    }
+
+    [Fact]
     public void ASongLinkAnswerWithAnotherErrorCodeRetries()
     {
       var fm = NewFM();
@@ -117,9 +131,11 @@ namespace BaiduFM.Tests
       fm.ToggleRate();
       Assert.Equal(FM.LIKE, fm.CurrentSong.relateStatus);
       Service.Until(() => Service.Count("POST /data/user/collection") == likes + 1);
+      Service.Until(() => _service.Liked.ContainsKey("1"));
       fm.ToggleRate();
       Assert.Equal(FM.DISLIKE, fm.CurrentSong.relateStatus);
       Service.Until(() => Service.Count("POST /data/user/deleteCollection") == unlikes + 1);
+      Service.Until(() => !_service.Liked.ContainsKey("1"));
     }
 
     [Fact]
