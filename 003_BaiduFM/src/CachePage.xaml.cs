@@ -128,6 +128,17 @@ namespace BaiduFM
             UpdateCachedUI();
         }
 
+        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // Loaded attaches the handlers again when the page shows once more.
+            foreach (var request in BackgroundTransferService.Requests)
+            {
+                request.TransferStatusChanged -= transfer_TransferStatusChanged;
+                request.TransferProgressChanged -= transfer_TransferProgressChanged;
+            }
+            base.OnNavigatedFrom(e);
+        }
+
         private void UpdateSyncState()
         {
             if (_syncState)
@@ -159,8 +170,7 @@ namespace BaiduFM
         }
 
         /// <summary>
-        /// Each call adds another handler to every pending request, so reloading the page without
-        /// leaving it attaches the same handler more than once.
+        /// Adds this page's handlers to every pending request; OnNavigatedFrom takes them off again.
         /// </summary>
         private void InitialTansferStatusCheck()
         {

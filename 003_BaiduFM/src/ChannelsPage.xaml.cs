@@ -110,8 +110,8 @@ namespace BaiduFM
 
             adView.IsDebugMode = false;
 
-            // These handlers are added each time the page is constructed and are never removed, so
-            // App.FM keeps the page alive and calls every instance.
+            // These handlers are added each time the page is constructed and removed when the page
+            // is left for the page before it (OnNavigatedFrom).
             App.FM.OnGetChannelsCompleted += new FM.OnGetChannelsCompleteEventHandler(OnGetChannelsCompleted);
             App.FM.OnGetChannelsError += new FM.OnGetChannelsErrorEventHandler(OnGetChannelsError);
 
@@ -182,8 +182,6 @@ namespace BaiduFM
             }
 
             // 选中频道逻辑验证是否登录&频道是否允许收听
-            SwitchChannel(result.Channel.channelId);
-
             // An artist channel is switched and saved before navigating, so the search page opens
             // with that channel already current.
             if (App.FM.IsArtistChannel(result.Channel.channelId))
@@ -243,25 +241,28 @@ namespace BaiduFM
         /// <summary>
         /// Chooses where a channel selection goes. Artist channels open the search page, private
         /// channels need a login unless they are offline channels, and offline channels need cached
-        /// songs first. Only then does playback switch.
+        /// songs first. Only then does playback switch, and only then is true returned.
         /// </summary>
-        private void SwitchChannel(int channelId)
+        private bool SwitchChannel(int channelId)
         {
             if (App.FM.IsArtistChannel(channelId))
             {
                 // 主题或私人兆赫需要调用搜索频道页面获取内容
                 NavigationService.Navigate(new Uri("/SearchChannelPage.xaml?mode=1", UriKind.Relative));
+                return false;
             }
             else if (!App.FM.IsLogined && App.FM.IsPrivateChannel(channelId) && !App.FM.IsOfflineChannel(channelId))
             {
                 // 未登录不允许切换兆赫频道
                 // 设置账户登录
                 NavigationService.Navigate(new Uri("/LoginPage.xaml", UriKind.Relative));
+                return false;
             }
             else if (App.FM.IsOfflineChannel(channelId) && (App.FM.CachedSongList == null || App.FM.CachedSongList.Count == 0))
             {
                 // 未设置缓存歌曲跳转到缓存设置页面
                 NavigationService.Navigate(new Uri("/CachePage.xaml", UriKind.Relative));
+                return false;
             }
             else
             {
@@ -276,6 +277,7 @@ namespace BaiduFM
                     IsolatedStorageSettings.ApplicationSettings["ChannelId"] = App.FM.ChannelId;
                     IsolatedStorageSettings.ApplicationSettings.Save();
                 }
+                return true;
             }
         }
 
@@ -418,6 +420,17 @@ namespace BaiduFM
             NavigationService.Navigate(new Uri("/SearchChannelPage.xaml", UriKind.Relative));
         }
 
+        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // Left for the page before it, this page is done with: App.FM lets it go.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+            {
+                App.FM.OnGetChannelsCompleted -= OnGetChannelsCompleted;
+                App.FM.OnGetChannelsError -= OnGetChannelsError;
+            }
+            base.OnNavigatedFrom(e);
+        }
+
         private void PhoneApplicationPage_Loaded(object sender, RoutedEventArgs e)
         {
             // Rebound whenever the page loads so favourites changed elsewhere show up; clearing
@@ -435,9 +448,8 @@ namespace BaiduFM
             }
 
             // 选中频道逻辑验证是否登录&频道是否允许收听
-            SwitchChannel(result.channelId);
-
-            if (NavigationService.CanGoBack)
+            // Back to the player only when playback switched; otherwise the page opened stays.
+            if (SwitchChannel(result.channelId) && NavigationService.CanGoBack)
             {
                 NavigationService.GoBack();
             }

@@ -42,6 +42,17 @@ namespace BaiduFM
             }
         }
 
+        protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
+        {
+            // Left for the page before it, this page is done with: it no longer hears logins.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
+            {
+                App.FM.OnLoginCompleted -= Instance_OnLoginCompleted;
+                App.FM.OnLoginFailed -= Instance_OnLoginError;
+            }
+            base.OnNavigatedFrom(e);
+        }
+
         private void Instance_OnLoginCompleted()
         {
             loginIndicator.IsVisible = false;

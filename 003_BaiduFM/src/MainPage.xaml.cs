@@ -539,6 +539,7 @@ namespace BaiduFM
                         }
                         catch
                         {
+                            AlbumImageFailed(this, null);
                         }
                     };
                     webClient.OpenReadAsync(songPicUri);
@@ -1197,6 +1198,7 @@ namespace BaiduFM
                 int channelId = int.Parse(array[2]);
 
                 IsProgressBarVisible = true;
+                _fm.ChannelId = channelId;
                 _fm.NewList(8);
             }
             else
@@ -1532,6 +1534,7 @@ namespace BaiduFM
             grayInStoryBoard.Stop();
             grayOutStoryBoard.Begin();
             marqueeSongInfoStoryBoard.Pause();
+            marqueeAlbumInfoStoryBoard.Pause();
             marqueeCurrentLyricsStoryBoard.Pause();
             marqueeNextLyricsStoryBoard.Pause();
         }

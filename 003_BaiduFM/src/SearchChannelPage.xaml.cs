@@ -116,8 +116,8 @@ namespace BaiduFM
         // 按下回车键时
         private void SearchBox_KeyUp(object sender, KeyEventArgs e)
         {
-            // 回车键
-            if (e.Key == Key.Enter &&
+            // 回车键 (artist mode only: otherwise the text filters channels)
+            if (e.Key == Key.Enter && mode == "1" &&
                 !string.IsNullOrWhiteSpace(this.SearchBox.Text))
             {
                 // Whitespace-only input is ignored; otherwise the artist name must be set before

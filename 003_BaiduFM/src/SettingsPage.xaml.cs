@@ -214,6 +214,7 @@ namespace BaiduFM
             if (App.FM.IsLogined)
             {
                 this.loginButton.Content = AppResources.Logout;
+                this.userNameTextBlock.Text = App.FM.User != null ? App.FM.User.userName : "";
             }
             else
             {
@@ -495,6 +496,9 @@ namespace BaiduFM
 
         private void CancleEvent(object sender, EventArgs e)
         {
+            // No token came back, so the binding shows off again.
+            this.weiboBindingToggleSwitch.IsChecked = false;
+            this.weiboBindingToggleSwitch.Content = AppResources.Off;
             Dispatcher.BeginInvoke(new Action(() => { if (this.NavigationService.CanGoBack) { this.NavigationService.GoBack(); } }));
         }
 

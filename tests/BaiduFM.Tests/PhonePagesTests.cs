@@ -43,6 +43,14 @@ namespace BaiduFM.Tests
       PhoneDriver.OnPage("ChannelsPage");
       PhoneDriver.Do("menu FavoriteListBox 0 delete");
       Assert.Empty(BaiduFM.App.FM.FavoriteChannelList);
+      // A favourite that opens another page stays there.
+      PhoneDriver.Do("menu longListSelector 1 add to favorites", "pick FavoriteListBox 0");
+      PhoneDriver.OnPage("SearchChannelPage");
+      PhoneDriver.OnUi(() => { });
+      Assert.Equal("SearchChannelPage", PhoneDriver.PageName);
+      PhoneDriver.Do("back");
+      PhoneDriver.OnPage("ChannelsPage");
+      PhoneDriver.Do("menu FavoriteListBox 0 delete");
 
       int lists = Service.Count("GET /data/fm/channelList");
       PhoneDriver.Do("tap RefreshButton");
@@ -68,6 +76,10 @@ namespace BaiduFM.Tests
       PhoneDriver.Do("tap SearchButton");
       PhoneDriver.OnPage("SearchChannelPage");
       Assert.Contains("0. Easy", PhoneDriver.Do("type SearchBox EA", "show"));
+      PhoneDriver.Do("enter SearchBox");
+      PhoneDriver.OnUi(() => { });
+      Assert.Equal("SearchChannelPage", PhoneDriver.PageName);
+      Assert.NotEqual(FM.ARTIST_CHANNEL_ID, BaiduFM.App.FM.ChannelId);
       PhoneDriver.Do("pick ChannelListBox 0");
       PhoneDriver.OnPage("MainPage");
       Service.Until(() => PhoneDriver.Text("channelInfo") == "Easy MHz" && PhoneDriver.Playing != null);
@@ -92,11 +104,18 @@ namespace BaiduFM.Tests
       PhoneDriver.Home();
       PhoneDriver.Touch.Page.NavigationService.Navigate(new Uri("/LoginPage.xaml", UriKind.Relative));
       PhoneDriver.OnPage("LoginPage");
+      // Left and opened again: only the page on screen answers the login.
+      PhoneDriver.Do("back");
+      PhoneDriver.OnPage("MainPage");
+      PhoneDriver.Touch.Page.NavigationService.Navigate(new Uri("/LoginPage.xaml", UriKind.Relative));
+      PhoneDriver.OnPage("LoginPage");
       PhoneDriver.Do("type accountBox listener@example.com", "tap LoginButton");
       Assert.Equal("无法登录百度账户，请检查你的用户名和密码。", PhoneDriver.Text("WarningTextBlock"));
       PhoneDriver.Do("type passwordBox secret", "tap LoginButton");
       Service.Until(() => PhoneDriver.Printed.Contains("[message] 登录: 请在无线高速网络环境下缓存。 [ok/cancel]"));
-      Assert.Contains("[task] ConnectionSettingsTask: WiFi", PhoneDriver.Do("ok", "wait 0.3"));
+      string answered = PhoneDriver.Do("ok", "wait 0.3");
+      Assert.Contains("[task] ConnectionSettingsTask: WiFi", answered);
+      Assert.DoesNotContain("[message]", answered);
       Assert.True(PhoneDriver.Touch.Page.IsEnabled);
       PhoneDriver.Home();
     }

@@ -97,6 +97,7 @@ namespace BaiduFM.Tests
       PhoneDriver.OnPage("AuthenticationView");
       PhoneDriver.Do("tap cancelButton");
       PhoneDriver.OnPage("SettingsPage");
+      Assert.False(PhoneDriver.Element<Microsoft.Phone.Controls.ToggleSwitch>("weiboBindingToggleSwitch").IsChecked.Value);
 
       PhoneDriver.Do("pick cacheNumberListPicker 2");
       Assert.Equal(100, (int)PhoneDriver.Settings["CacheNumber"]);
