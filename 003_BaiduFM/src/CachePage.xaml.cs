@@ -130,11 +130,14 @@ namespace BaiduFM
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
-            // Loaded attaches the handlers again when the page shows once more.
-            foreach (var request in BackgroundTransferService.Requests)
+            // Left for the page before it, this page is done with: the requests let it go.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back)
             {
-                request.TransferStatusChanged -= transfer_TransferStatusChanged;
-                request.TransferProgressChanged -= transfer_TransferProgressChanged;
+                foreach (var request in BackgroundTransferService.Requests)
+                {
+                    request.TransferStatusChanged -= transfer_TransferStatusChanged;
+                    request.TransferProgressChanged -= transfer_TransferProgressChanged;
+                }
             }
             base.OnNavigatedFrom(e);
         }
@@ -170,7 +173,8 @@ namespace BaiduFM
         }
 
         /// <summary>
-        /// Adds this page's handlers to every pending request; OnNavigatedFrom takes them off again.
+        /// Adds this page's handlers to every pending request, once each, also when the page loads
+        /// again; OnNavigatedFrom takes them off when the page is left for the page before it.
         /// </summary>
         private void InitialTansferStatusCheck()
         {
@@ -179,11 +183,13 @@ namespace BaiduFM
                 // The TransferStatusChanged event fires when the transfer
                 // reaches a final state (Completed or Cancelled) or if a 
                 // recoverable error occurs.
+                request.TransferStatusChanged -= transfer_TransferStatusChanged;
                 request.TransferStatusChanged +=
                     new EventHandler<BackgroundTransferEventArgs>(transfer_TransferStatusChanged);
 
                 // The TransferProgressChanged event is raised when a progress event occurs
                 // on a call to GetCurrentStatus.
+                request.TransferProgressChanged -= transfer_TransferProgressChanged;
                 request.TransferProgressChanged +=
                     new EventHandler<BackgroundTransferEventArgs>(transfer_TransferProgressChanged);
             }

@@ -107,6 +107,14 @@ namespace BaiduFM
             // This refreshes the button each time the page is shown, including on return from
             // LoginPage.
             UpdateUserInfo();
+            // Back from a Weibo sign-in that stored no token (cancelled or failed), the binding
+            // shows off again.
+            if (e.NavigationMode == System.Windows.Navigation.NavigationMode.Back
+                && string.IsNullOrEmpty(IsolatedStorageSettings.ApplicationSettings["WeiboAccessToken"] as string))
+            {
+                this.weiboBindingToggleSwitch.IsChecked = false;
+                this.weiboBindingToggleSwitch.Content = AppResources.Off;
+            }
             base.OnNavigatedTo(e);
         }
 
@@ -496,9 +504,6 @@ namespace BaiduFM
 
         private void CancleEvent(object sender, EventArgs e)
         {
-            // No token came back, so the binding shows off again.
-            this.weiboBindingToggleSwitch.IsChecked = false;
-            this.weiboBindingToggleSwitch.Content = AppResources.Off;
             Dispatcher.BeginInvoke(new Action(() => { if (this.NavigationService.CanGoBack) { this.NavigationService.GoBack(); } }));
         }
 

@@ -110,7 +110,8 @@ namespace BaiduFM.Tests
     public static string PageName { get { return Touch.Page.GetType().Name; } }
     public static System.IO.IsolatedStorage.IsolatedStorageSettings Settings { get { return System.IO.IsolatedStorage.IsolatedStorageSettings.ApplicationSettings; } }
 
-    public static void OnPage(string name) { Service.Until(() => PageName == name); }
+    /// <summary>Waits for the page, and for its navigation on the UI thread to finish.</summary>
+    public static void OnPage(string name) { Service.Until(() => PageName == name); OnUi(() => { }); }
 
     /// <summary>Back to the player page, with a song playing.</summary>
     public static void Home()

@@ -46,7 +46,6 @@ namespace BaiduFM.Tests
       // A favourite that opens another page stays there.
       PhoneDriver.Do("menu longListSelector 1 add to favorites", "pick FavoriteListBox 0");
       PhoneDriver.OnPage("SearchChannelPage");
-      PhoneDriver.OnUi(() => { });
       Assert.Equal("SearchChannelPage", PhoneDriver.PageName);
       PhoneDriver.Do("back");
       PhoneDriver.OnPage("ChannelsPage");
