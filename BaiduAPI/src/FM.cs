@@ -679,7 +679,7 @@ namespace Baidu.API
     {
 
       HttpHelper httpHelper = new HttpHelper();
-      httpHelper.ReceivedEvent += new HttpHelper.ReceivedEventHandler(httpAgent_LoginReceived);
+      httpHelper.ReceivedEvent += new HttpHelper.ReceivedEventHandler(httpHelper_LoginReceivedEvent);
       httpHelper.ErrorEvent += new HttpHelper.ErrorEventHandler(httpHelper_LoginErrorEvent);
 
       // Credentials are escaped into the query string of the POST URL.
@@ -699,7 +699,7 @@ namespace Baidu.API
     /// <summary>
     /// User is the data of the answer, and stays null when the answer holds no user.
     /// </summary>
-    private void httpAgent_LoginReceived(object sender, ReceivedEventArgs e)
+    private void httpHelper_LoginReceivedEvent(object sender, ReceivedEventArgs e)
     {
       UserResult userResult = JSonHelper.Parse<UserResult>(e.Result, Encoding.Unicode);
       User = userResult != null ? userResult.data : null;

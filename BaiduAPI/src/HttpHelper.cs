@@ -71,8 +71,7 @@ namespace Baidu.API
           {
             using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
             {
-              byte[] responseData = System.Text.Encoding.UTF8.GetBytes(sr.ReadToEnd());
-              string responseString = System.Text.Encoding.UTF8.GetString(responseData, 0, responseData.Length);
+              string responseString = sr.ReadToEnd();
               // Read before the lambda: the response is disposed by the time the dispatcher runs it.
               Uri responseUri = response.ResponseUri;
               Deployment.Current.Dispatcher.BeginInvoke(() => { OnReceived(new ReceivedEventArgs(responseString, responseUri)); });
