@@ -134,7 +134,7 @@ namespace BaiduFM
 
             // Format is "type|song json", which ParseTag splits on '|'. Only tags[1] is parsed, so
             // a '|' inside the JSON would cut the song data short.
-            transfer.Tag = type.ToString() + "|" + JSonHelper.ToString(song);
+            transfer.Tag = type + "|" + JSonHelper.ToString(song);
             // AllowBattery still requires WiFi; downloads wait in WaitingForWiFi when there is
             // none.
             transfer.TransferPreferences = TransferPreferences.AllowBattery;

@@ -93,8 +93,8 @@ namespace BaiduFM
             if (MessageBox.Show(BaiduFM.Resources.AppResources.CheckWiFiWarning, BaiduFM.Resources.AppResources.Login, MessageBoxButton.OKCancel)
                 == MessageBoxResult.OK)
             {
-                var WifiSettingTask = new ConnectionSettingsTask { ConnectionSettingsType = ConnectionSettingsType.WiFi };
-                WifiSettingTask.Show();
+                var wifiSettingTask = new ConnectionSettingsTask { ConnectionSettingsType = ConnectionSettingsType.WiFi };
+                wifiSettingTask.Show();
             }
         }
 

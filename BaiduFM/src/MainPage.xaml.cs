@@ -586,7 +586,7 @@ namespace BaiduFM
 
             ShellTile appTile = ShellTile.ActiveTiles.First();
 
-            StandardTileData TileData = new StandardTileData
+            StandardTileData tileData = new StandardTileData
             {
                 BackgroundImage = new Uri(imagePath, UriKind.Absolute),
                 Count = 0,
@@ -595,14 +595,14 @@ namespace BaiduFM
                 BackBackgroundImage = new Uri("", UriKind.Relative),
                 BackContent = _fm.CurrentSong.songName + "/" + _fm.CurrentSong.albumName
             };
-            appTile.Update(TileData);
+            appTile.Update(tileData);
         }
 
         private void ResetTile()
         {
             ShellTile appTile = ShellTile.ActiveTiles.First();
 
-            StandardTileData TileData = new StandardTileData
+            StandardTileData tileData = new StandardTileData
             {
                 BackgroundImage = new Uri("appdata:background.png"),
                 Count = 0,
@@ -611,7 +611,7 @@ namespace BaiduFM
                 BackBackgroundImage = new Uri("", UriKind.Relative),
                 BackContent = ""
             };
-            appTile.Update(TileData);
+            appTile.Update(tileData);
         }
 
         private void UpdateMusicVideosHubPlayingTile()
@@ -1101,12 +1101,7 @@ namespace BaiduFM
             }
             if(string.IsNullOrEmpty(_appSettings["WeiboAccessToken"] as string) || JSonHelper.Parse<DateTime>(_appSettings["WeiboExpireIn"] as string) <= DateTime.Now) 
             {
-                OAuth2LoginBack verifyBack = (s1, s2, s3) =>
-                    {
-                        VerifyBack(s1, s2, s3);
-                    };
-
-                WeiboSdk.PageViews.AuthenticationView.OAuth2VerifyCompleted = verifyBack;
+                WeiboSdk.PageViews.AuthenticationView.OAuth2VerifyCompleted = VerifyBack;
                 WeiboSdk.PageViews.AuthenticationView.OBrowserCancelled = CancleShareWeiboEvent;
                 Deployment.Current.Dispatcher.BeginInvoke(() => 
                 {
@@ -1135,7 +1130,6 @@ namespace BaiduFM
                 {
                     if (_fm.IsSleepMode)
                     {
-                        DateTime time = _fm.SleepTime;
                         if (_fm.SleepTime <= DateTime.Now)
                         {
                             _appSettings["SleepMode"] = false;
@@ -1164,8 +1158,7 @@ namespace BaiduFM
             {
                 if (!e.IsNavigationInitiator && e.NavigationMode == NavigationMode.Back)
                 {
-                    int stateFlag = BackgroundAudioPlayer.Instance.PlayerState == PlayState.Stopped ? 1 : 0;
-                    _isStopped = stateFlag > 0;
+                    _isStopped = BackgroundAudioPlayer.Instance.PlayerState == PlayState.Stopped;
                     ResumeShowPlayInfo();
                 }
             }
@@ -1190,12 +1183,8 @@ namespace BaiduFM
                 _startWithString = this.NavigationContext.QueryString[_keyString];
 
                 BackgroundAudioPlayer.Instance.Close();
-                string[] array = _startWithString.Split(new char[]
-				{
-					'g'
-				});
-                string songId = array[0];
-                int channelId = int.Parse(array[2]);
+                string[] historyParts = _startWithString.Split('g');
+                int channelId = int.Parse(historyParts[2]);
 
                 IsProgressBarVisible = true;
                 _fm.ChannelId = channelId;

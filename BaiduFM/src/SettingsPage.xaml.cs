@@ -172,10 +172,10 @@ namespace BaiduFM
             this.disableLockScreenToggleSwitch.IsChecked = (bool)(IsolatedStorageSettings.ApplicationSettings["DisableLockScreen"]);
             this.disableLockScreenToggleSwitch.Content = (this.disableLockScreenToggleSwitch.IsChecked.Value ? AppResources.On : AppResources.Off);
 
-            string obj = IsolatedStorageSettings.ApplicationSettings["WeiboAccessToken"] as string;
+            string accessToken = IsolatedStorageSettings.ApplicationSettings["WeiboAccessToken"] as string;
             // The binding shows as on only if a token exists and its stored expiry is still in the
             // future. An empty token or an expired date both show it as off.
-            if (string.IsNullOrEmpty(obj)
+            if (string.IsNullOrEmpty(accessToken)
                 || JSonHelper.Parse<DateTime>(IsolatedStorageSettings.ApplicationSettings["WeiboExpireIn"] as string) <= DateTime.Now)
             {
                 this.weiboBindingToggleSwitch.IsChecked = false;
@@ -455,14 +455,14 @@ namespace BaiduFM
             }
             else
             {
-                string obj = IsolatedStorageSettings.ApplicationSettings["WeiboAccessToken"] as string;
+                string accessToken = IsolatedStorageSettings.ApplicationSettings["WeiboAccessToken"] as string;
                 // An existing token skips authentication and only the switch turns on. The SDK
                 // page is opened only when no token is stored.
-                if (string.IsNullOrEmpty(obj))
+                if (string.IsNullOrEmpty(accessToken))
                 {
                     // The SDK callbacks are assigned to static members before navigating, because
                     // the authentication page reports back through them.
-                    WeiboSdk.PageViews.AuthenticationView.OAuth2VerifyCompleted = (e1, e2, e3) => { VerifyBack(e1, e2, e3); };
+                    WeiboSdk.PageViews.AuthenticationView.OAuth2VerifyCompleted = VerifyBack;
                     WeiboSdk.PageViews.AuthenticationView.OBrowserCancelled = new EventHandler(CancleEvent);
 
                     NavigationService.Navigate(new Uri("/WeiboSdk;component/PageViews/AuthenticationView.xaml", UriKind.Relative));
@@ -522,7 +522,7 @@ namespace BaiduFM
             if (IsolatedStorageSettings.ApplicationSettings["CacheNumber"].ToString() == tb.Text)
                 return;
 
-            IsolatedStorageSettings.ApplicationSettings["CacheNumber"] = Int32.Parse((cacheNumberListPicker.SelectedItem as TextBlock).Text);
+            IsolatedStorageSettings.ApplicationSettings["CacheNumber"] = Int32.Parse(tb.Text);
             IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
