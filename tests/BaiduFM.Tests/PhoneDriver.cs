@@ -44,7 +44,7 @@ namespace BaiduFM.Tests
       Console.SetOut(new Tee(Console.Out));
       // The phone's own language for the run.
       System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("zh-CN");
-      // P9: the phone starts with no Wi-Fi and a cached song, so the app offers the offline channel.
+      // The phone starts with no Wi-Fi and a cached song, so the app offers the offline channel.
       Environment.SetEnvironmentVariable("PHONE_NETWORK", "None");
       Phone.Touch touch = Phone.Touch.Start();
       Started = Printed;
